@@ -71,13 +71,14 @@ public partial class MainWindow : Window
         {
             return;
         }
-        string exe = Path.Combine(InstallPath(game), game.ExeName);
+        string folder = InstallPath(game);
+        string exe = Path.Combine(folder, game.ExeName);
         if (!File.Exists(exe))
         {
             Status.Text = game.Name + " is not installed.";
             return;
         }
-        using var _ = Process.Start(new ProcessStartInfo(exe) { WorkingDirectory = InstallPath(game) });
+        using var _ = Process.Start(new ProcessStartInfo(exe) { WorkingDirectory = folder });
         Status.Text = "Started " + game.Name + ".";
     }
 
