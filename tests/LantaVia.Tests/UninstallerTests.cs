@@ -41,6 +41,17 @@ public class UninstallerTests
         Assert.False(Directory.Exists(folder));
     }
 
+    [Fact]
+    public void AFolderGivenWithATrailingSeparatorStillMatchesItsFiles()
+    {
+        var folder = Install("CTR.exe") + Path.DirectorySeparatorChar;
+        File.WriteAllText(Path.Combine(folder, "installed.json"), "{}");
+
+        Assert.Equal(9, Uninstaller.InstalledBytes(folder, Game));
+        Assert.Equal(2, Uninstaller.Uninstall(folder, Game));
+        Assert.False(Directory.Exists(folder));
+    }
+
     [Theory]
     [InlineData(null)]
     [InlineData("not json")]

@@ -125,7 +125,7 @@ public static class Uninstaller
     {
         string root = Path.GetFullPath(folder);
         string full = Path.GetFullPath(Path.Combine(root, relative));
-        return full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
+        return full.StartsWith(Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
             ? full
             : null;
     }
