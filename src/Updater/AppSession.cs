@@ -149,7 +149,7 @@ public static class Shortcuts
             return;
         }
 
-        string game_exe = Path.Combine(installPath, game.ExeName);
+        string gameExe = Path.Combine(installPath, game.ExeName);
         Type shell = Type.GetTypeFromProgID("WScript.Shell");
         if (shell is null)
         {
@@ -159,21 +159,21 @@ public static class Shortcuts
         dynamic sh = Activator.CreateInstance(shell);
         try
         {
-            dynamic lnk_obj = sh.CreateShortcut(lnk);
-            if (File.Exists(game_exe))
+            dynamic shortcut = sh.CreateShortcut(lnk);
+            if (File.Exists(gameExe))
             {
-                lnk_obj.TargetPath = game_exe;
-                lnk_obj.WorkingDirectory = installPath;
+                shortcut.TargetPath = gameExe;
+                shortcut.WorkingDirectory = installPath;
             }
             else
             {
-                lnk_obj.TargetPath = self;
-                lnk_obj.Arguments = "--game " + game.Id;
-                lnk_obj.WorkingDirectory = Path.GetDirectoryName(self);
+                shortcut.TargetPath = self;
+                shortcut.Arguments = "--game " + game.Id;
+                shortcut.WorkingDirectory = Path.GetDirectoryName(self);
             }
-            lnk_obj.IconLocation = (File.Exists(game_exe) ? game_exe : self) + ",0";
-            lnk_obj.Description = "Play " + game.Name;
-            lnk_obj.Save();
+            shortcut.IconLocation = (File.Exists(gameExe) ? gameExe : self) + ",0";
+            shortcut.Description = "Play " + game.Name;
+            shortcut.Save();
         }
         finally
         {
