@@ -1,9 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Windows;
-using System.Windows.Controls;
 
 namespace LantaVia;
 
